@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace SOLNOTEC.Support
+{
+    public class ConnectionRunner
+    {
+    }
+}
