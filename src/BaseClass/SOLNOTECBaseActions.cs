@@ -3,7 +3,34 @@ using System.Collections.Generic;
 
 namespace SOLNOTEC.BaseClass
 {
-    public class SOLNOTECBaseActions
+    /// <summary>
+    /// The callbacks a linked client reports through to its platform: console and exception
+    /// output, user errors, the rejected address, login or token, devices found and updated, and
+    /// the start and end of a link.
+    /// </summary>
+    public class SOLNOTECBaseActions : IDisposable
     {
+        public Action<string> onConsole;
+        public Action<string, Exception> onException;
+        public Action<string> onError;
+
+        public Action onInvalidIP;
+        public Action onInvalidLogin;
+        public Action onInvalidToken;
+
+        public Action<SOLNOTECBaseDevice> onAdd;
+        public Action<SOLNOTECBaseDevice> onUpdate;
+
+        public Action onBegin;
+        public Action onEnd;
+
+        /// <summary>
+        /// True while the client has a working link to its device.
+        /// </summary>
+        public bool isLinked;
+
+        public virtual void Dispose()
+        {
+        }
     }
 }
