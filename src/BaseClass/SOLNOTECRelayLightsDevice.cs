@@ -1,9 +1,13 @@
-using System;
-using System.Collections.Generic;
-
+/*
+ * An on/off device that also carries lights, the base of the fan device.
+ */
 namespace SOLNOTEC.BaseClass
 {
     public class SOLNOTECRelayLightsDevice : SOLNOTECRelayDevice
     {
+        public SOLNOTECRelayLightsDevice()
+            : base()
+        {
+        }
     }
 }

@@ -1,9 +1,13 @@
-using System;
-using System.Collections.Generic;
-
+/*
+ * A shower, switched on and off like a relay.
+ */
 namespace SOLNOTEC.BaseClass
 {
-    public class SOLNOTECShowerDevice : SOLNOTECBaseDevice
+    public class SOLNOTECShowerDevice : SOLNOTECRelayDevice
     {
+        public SOLNOTECShowerDevice()
+            : base()
+        {
+        }
     }
 }

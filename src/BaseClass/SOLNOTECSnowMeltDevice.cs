@@ -1,9 +1,13 @@
-using System;
-using System.Collections.Generic;
-
+/*
+ * A snow-melt system, switched on and off like a relay.
+ */
 namespace SOLNOTEC.BaseClass
 {
-    public class SOLNOTECSnowMeltDevice : SOLNOTECBaseDevice
+    public class SOLNOTECSnowMeltDevice : SOLNOTECRelayDevice
     {
+        public SOLNOTECSnowMeltDevice()
+            : base()
+        {
+        }
     }
 }

@@ -186,12 +186,12 @@ namespace SOLNOTEC.SDK.Platform {
             // after updateDevice.
             if (native.hasFavorite) SOLNOTECAction.SQ(this, "favorite", "favoriteSave").onExecuted = (source, args) => {
                 onConsole?.Invoke($"Command {Global.moduleName} '{this._device.Name}' favorite");
-                native.handleFavorite();
+                native.setFavorite();
             };
 
             if (native.hasSaveFavorite) SOLNOTECAction.SQ(this, "saveFavorite", "favoriteSetting").onExecuted = (source, args) => {
                 onConsole?.Invoke($"Command {Global.moduleName} '{this._device.Name}' saveFavorite");
-                native.handleSaveFavorite();
+                native.saveFavorite();
             };
         }
 
