@@ -135,10 +135,81 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     /// <summary>A command the host can run on an entity, handed to a delegate.</summary>
     public class DelegateCommandInstance
     {
+        private readonly Action<IDictionary<string, DriverEntityValue>> execute;
+
+        public DelegateCommandInstance(Action<IDictionary<string, DriverEntityValue>> execute) { this.execute = execute; }
+
+        /// <summary>What the host does when a user or program runs the command.</summary>
+        public void Execute(IDictionary<string, DriverEntityValue> parameters = null)
+        {
+            execute?.Invoke(parameters ?? new Dictionary<string, DriverEntityValue>());
+        }
+    }
+
+    /// <summary>
+    /// Collects the property values an entity reports; inside a batch they are published together
+    /// when the batch ends.
+    /// </summary>
+    public class PropertyChangeTracker
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private int batches;
+
+        /// <summary>Raised for each published property value.</summary>
+        public event Action<string, object> PropertyChanged;
+
+        /// <summary>The last published value of each property, as the host sees them.</summary>
+        public IDictionary<string, object> Values { get { lock (values) return new Dictionary<string, object>(values); } }
+
+        public void Report(string id, object value)
+        {
+            lock (values) values[id] = value;
+            if (batches == 0) PropertyChanged?.Invoke(id, value);
+        }
+
+        public IDisposable StartBatchedUpdate(bool notifyOnlyChanged = true)
+        {
+            lock (values) batches++;
+            return new Batch(this);
+        }
+
+        private sealed class Batch : IDisposable
+        {
+            private PropertyChangeTracker tracker;
+            public Batch(PropertyChangeTracker tracker) { this.tracker = tracker; }
+            public void Dispose()
+            {
+                var owner = tracker;
+                tracker = null;
+                if (owner == null) return;
+                KeyValuePair<string, object>[] all;
+                lock (owner.values) { owner.batches--; all = owner.batches == 0 ? new List<KeyValuePair<string, object>>(owner.values).ToArray() : null; }
+                if (all != null) foreach (var pair in all) owner.PropertyChanged?.Invoke(pair.Key, pair.Value);
+            }
+        }
+    }
+
+    /// <summary>The host's view of a driver entity: its properties, commands and events.</summary>
+    public class BaseDriverEntity
+    {
+        private readonly Dictionary<string, DelegateCommandInstance> commands = new Dictionary<string, DelegateCommandInstance>();
+
+        public PropertyChangeTracker PropertyChangeTracker { get; } = new PropertyChangeTracker();
+
+        /// <summary>Raised with the id of each event the entity fires.</summary>
+        public event Action<string> EventRaised;
+
+        public IDictionary<string, DelegateCommandInstance> Commands { get { lock (commands) return new Dictionary<string, DelegateCommandInstance>(commands); } }
+
+        public void AddCommand(string id, DelegateCommandInstance command) { lock (commands) commands[id] = command; }
+
+        public void RemoveCommand(string id) { lock (commands) commands.Remove(id); }
+
+        public void RaiseEvent(string id) { EventRaised?.Invoke(id); }
     }
 
     /// <summary>The entity a driver exposes; here it keeps the type references the driver registers.</summary>
-    public class ReflectedAttributeDriverEntity
+    public class ReflectedAttributeDriverEntity : BaseDriverEntity
     {
         private readonly Dictionary<string, DriverEntityTypeDefinition> types = new Dictionary<string, DriverEntityTypeDefinition>();
 

@@ -316,7 +316,7 @@ namespace SOLNOTEC.SDK.Device {
             if (solnotecSettings.hasUi && solnotecSettings.promptFields)
                 retrieveCoverUI();
 
-            solnotecSettings.tempScale = solnotecOwner.Configuration.getString(t7f);
+            solnotecSettings.tempScale = solnotecOwner.Configuration.getString(tempScaleKey);
             CPLLCSDKDeviceUIReading.retrieveAttributes(solnotecOwner, unit, onConsole);
 
             sEventState?.Reset();
@@ -345,7 +345,7 @@ namespace SOLNOTEC.SDK.Device {
                 return;
             solnotecSettings.uiOpen         = getString($"{yk}{Open}{Label}",        solnotecSettings.uiOpen);
             solnotecSettings.uiOpenFeedback = getString($"{yk}{Open}{Feedback}", solnotecSettings.uiOpenFeedback);
-            solnotecSettings.iconClose          = getString($"{t7k}{Close}{Icon}",          solnotecSettings.iconClose);
+            solnotecSettings.iconClose          = getString($"{t6f}{Close}{Icon}",          solnotecSettings.iconClose);
             solnotecSettings.uiClose            = getString($"{yk}{Close}{Label}",        solnotecSettings.uiClose);
             solnotecSettings.uiCloseFeedback    = getString($"{yk}{Close}{Feedback}", solnotecSettings.uiCloseFeedback);
         }
