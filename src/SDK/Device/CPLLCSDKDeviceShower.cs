@@ -1,9 +1,13 @@
 using System;
-using System.Collections.Generic;
+using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceShower
+    /// <summary>
+    /// A shower on a device page, switched on and off like a relay.
+    /// </summary>
+    public class CPLLCSDKDeviceShower : CPLLCSDKDeviceRelay
     {
+        public CPLLCSDKDeviceShower(ICPLLCOwner owner, SOLNOTECShowerDevice device) : base(owner, device) { }
     }
 }

@@ -1,9 +1,13 @@
 using System;
-using System.Collections.Generic;
+using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceSnowMelt
+    /// <summary>
+    /// A snow-melt system on a device page, switched on and off like a relay.
+    /// </summary>
+    public class CPLLCSDKDeviceSnowMelt : CPLLCSDKDeviceRelay
     {
+        public CPLLCSDKDeviceSnowMelt(ICPLLCOwner owner, SOLNOTECSnowMeltDevice device) : base(owner, device) { }
     }
 }
