@@ -10,6 +10,11 @@ namespace SOLNOTEC.BaseClass
     /// </summary>
     public class SOLNOTECBaseActions : IDisposable
     {
+        /// <summary>
+        /// The message for an address at which nothing answers.
+        /// </summary>
+        public const string invalidIPAddress = "nothing answers at this address";
+
         public Action<string> onConsole;
         public Action<string, Exception> onException;
         public Action<string> onError;

@@ -93,12 +93,23 @@ namespace SOLNOTEC.SDK
         /// </summary>
         public virtual void establishPropertiesUI()
         {
-            foreach (var key in new[] { "actionUIConfigurationUiProgram", "propUITitleBefore", "propUITitleAfter", "propUIResetTitle",
-                CPLLCSDKUIElement.diTitle, CPLLCSDKExtensionBase.propUI, CPLLCSDKExtensionBase.propUIMessage,
-                CPLLCSDKExtensionBase.propTileIcon, CPLLCSDKExtensionBase.propTileTitle, CPLLCSDKExtensionBase.propTileText })
+            foreach (var key in propertiesUI)
                 Properties[key] = new SOLNOTECProperty<string>(this, key) { Value = string.Empty };
             Properties[CPLLCSDKExtensionBase.propUIEnabled] = new SOLNOTECProperty<bool>(this, CPLLCSDKExtensionBase.propUIEnabled);
         }
+
+        /// <summary>
+        /// Drops the panel properties, for a device the host shows with its own controls.
+        /// </summary>
+        public virtual void removePropertiesUI()
+        {
+            foreach (var key in propertiesUI) Properties.Remove(key);
+            Properties.Remove(CPLLCSDKExtensionBase.propUIEnabled);
+        }
+
+        private static readonly string[] propertiesUI = { "actionUIConfigurationUiProgram", "propUITitleBefore", "propUITitleAfter", "propUIResetTitle",
+            CPLLCSDKUIElement.diTitle, CPLLCSDKExtensionBase.propUI, CPLLCSDKExtensionBase.propUIMessage,
+            CPLLCSDKExtensionBase.propTileIcon, CPLLCSDKExtensionBase.propTileTitle, CPLLCSDKExtensionBase.propTileText };
 
         /// <summary>
         /// The device properties: its kind, state and feedback texts and whether it is online.

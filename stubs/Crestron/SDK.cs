@@ -106,6 +106,9 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public IComponentLogger Logger { get; }
     }
 
+    /// <summary>How the host groups a device in its user interface.</summary>
+    public enum DeviceUxCategory { Other, Shade, Sensor }
+
     /// <summary>Errors an apply handler returns, as a message per item id; empty means accepted.</summary>
     public class ConfigurationItemErrors
     {
@@ -206,6 +209,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public void RemoveCommand(string id) { lock (commands) commands.Remove(id); }
 
         public void RaiseEvent(string id) { EventRaised?.Invoke(id); }
+
+        /// <summary>Raised when the entity's commands, events or properties were built anew.</summary>
+        public event Action DefinitionChanged;
+
+        public void RaiseDefinitionChangedEvent() { DefinitionChanged?.Invoke(); }
     }
 
     /// <summary>The entity a driver exposes; here it keeps the type references the driver registers.</summary>

@@ -76,7 +76,12 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public string uiDetail(string key)
         {
-            return key ?? string.Empty;
+            return key != null && details.TryGetValue(key, out var label) ? label : key ?? string.Empty;
         }
+
+        /// <summary>
+        /// Labels given to detail lines by key.
+        /// </summary>
+        public readonly Dictionary<string, string> details = new Dictionary<string, string>();
     }
 }

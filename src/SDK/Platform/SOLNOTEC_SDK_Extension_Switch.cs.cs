@@ -22,6 +22,48 @@ namespace SOLNOTEC.SDK.Platform {
         private bool                  _plain;
 
         /// <summary>
+        /// A switch: plain shows it as the host's own switch, without a page of its own.
+        /// </summary>
+        public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false, bool plain = false, SwitchInfo switchInfo = null) : this(owner, device, testing, "switch", "power_on", "power", "switch", "switch", "switchOn", "switchOn", plain, switchInfo) { }
+
+        /// <summary>
+        /// Fills the page keys and icons of this kind of relay, then creates the paired entity.
+        /// </summary>
+        protected CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, string ui, string iconOpen, string iconClose, string coverType, string uiTitle, string uiOpen, string uiOpenFeedback, bool plain = false, SwitchInfo switchInfo = null) : base(owner, device.ID) {
+            this.Device = device;
+            this._device = device;
+            this._plain = plain;
+            this._switchInfo = switchInfo;
+
+            this.Base = this;
+            this.Entity = this;
+            this.disposeWrapper = () => this._paired?.Dispose();
+
+            this._module = "SDKPairedSwitch";
+
+            this.isTesting = testing;
+            Settings.isTesting = testing;
+
+            if (plain) nativeSettings(coverType);
+            else {
+                Settings.ui = ui;
+                Settings.coverType = coverType;
+                Settings.uiTitle = uiTitle;
+                Settings.isDevice = true;
+                Settings.iconOpen = iconOpen;
+                Settings.iconClose = iconClose;
+                Settings.uiOpen = uiOpen;
+                Settings.uiOpenFeedback = uiOpenFeedback;
+                this.pageSettings();
+            }
+
+            this._paired = new CPLLCSDKDeviceRelay(this.Base, this._device);
+            this._paired.establishAttributes(ApplyConfigurationItems);
+            this._paired.establishProperties();
+            if (plain) removePropertiesUI();
+        }
+
+        /// <summary>
         /// Raised after each apply has applied the page and shown the display.
         /// </summary>
         public Action<CPLLCSDKPairedSwitch> onApplied;
