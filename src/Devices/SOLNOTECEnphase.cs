@@ -544,7 +544,7 @@ namespace SOLNOTEC.Devices {
                 JObject session = null;
                 try { session = JObject.Parse(answer ?? string.Empty); } catch { }
 
-                string minted = SOLNOTECJson.text(session?["session_id"]);
+                string minted = SOLNOTECJson.text(session?["session_id"], null);
                 if (site.Succeeded && minted != null) return minted;
 
                 string reason = SOLNOTECJson.text(session?["message"]) ?? string.Empty;
