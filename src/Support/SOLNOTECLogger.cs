@@ -76,7 +76,7 @@ namespace SOLNOTEC.Support
         //-----------------------------------------------------------------
         // Are we logging to a file?
         //-----------------------------------------------------------------
-        public static bool isFileLogging { get { try { return File.Exists(cEnableFlag); } catch (Exception) { return false; } } }
+        public static bool isFileLogging { get { try { return SOLNOTECFile.Exists("Logging", cEnableFlag); } catch (Exception) { return false; } } }
 
         // Sets or clears the flag that switches file logging.
         public static bool setFileLogging(bool on)
@@ -88,7 +88,7 @@ namespace SOLNOTEC.Support
         // When the flag was last written, or null when it does not exist.
         public static DateTime? fileLoggingSince
         {
-            get { try { FileInfo f = new FileInfo(cEnableFlag); return f.Exists ? f.LastWriteTime : (DateTime?)null; } catch (Exception) { return null; } }
+            get { try { FileInfo f = new FileInfo(Path.Combine("Logging", cEnableFlag)); return f.Exists ? f.LastWriteTime : (DateTime?)null; } catch (Exception) { return null; } }
         }
 
         //-----------------------------------------------------------------
@@ -98,7 +98,7 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                foreach (FileInfo file in Enumerable.OrderByDescending(new DirectoryInfo("logs").GetFiles(name + ".*.log"), f => f.FullName).Skip(Math.Max(keepFiles - 1, 0)))
+                foreach (FileInfo file in Enumerable.OrderByDescending(new DirectoryInfo("logs").GetFiles(name + ".log.*"), f => f.FullName).Skip(Math.Max(keepFiles - 1, 0)))
                     file.Delete();
             }
             catch (Exception) { }

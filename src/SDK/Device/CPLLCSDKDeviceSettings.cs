@@ -25,8 +25,8 @@ namespace SOLNOTEC.SDK.Device
         public bool hasTileOnly;
         public bool hasPin;
         public bool hasAuto;
-        public bool hasOpen;
-        public bool hasClose;
+        public bool hasOpen = true;
+        public bool hasClose = true;
         public bool locShowAll;
 
         public bool promptScreen;
