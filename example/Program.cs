@@ -76,6 +76,15 @@ namespace Example
             Apply(platform, "kept settings", kept.ToDictionary(pair => pair.Key, pair => pair.Value?.ToString()));
             Console.WriteLine("tokens issued by the sign-in service: " + gateway.TokensIssued);
             platform.Dispose();
+
+            // A token that expires within the driver's renewal days is renewed on the next poll.
+            gateway.TokenDays = 10;
+            Console.WriteLine("a new install while the sign-in service issues tokens for " + gateway.TokenDays + " days");
+            platform = new Platform(new DriverControllerCreationArgs("Enphase", "example", new HostLog()), new DriverImplementationResources());
+            Apply(platform, "good login", settings);
+            Thread.Sleep(6000);
+            Console.WriteLine("tokens issued by the sign-in service: " + gateway.TokensIssued + " (this login's token and its renewal)");
+            platform.Dispose();
             return 0;
         }
 
