@@ -51,6 +51,9 @@ namespace Example
             settings["ipaddress"] = "127.0.0.1";
             Apply(platform, "wrong password", settings);
             settings["password"] = Password;
+            settings["ipport"] = (GatewayPort + 1).ToString();
+            Apply(platform, "a port where nothing answers", settings);
+            settings["ipport"] = GatewayPort.ToString();
             Apply(platform, "good login", settings);
 
             for (var poll = 1; poll <= 3; poll++)
@@ -65,7 +68,10 @@ namespace Example
                 }
             }
 
-            Apply(platform, "same settings again", settings);
+            settings["debug"] = "true";
+            Apply(platform, "same settings again, with debug output", settings);
+            settings["debug"] = "false";
+            Apply(platform, "debug output off", settings);
             Console.WriteLine("tokens issued by the sign-in service: " + gateway.TokensIssued);
             // What the host kept, the saved token among it, is what it hands the driver on the next start.
             var kept = platform.ConfigurationController.Values;
@@ -84,6 +90,13 @@ namespace Example
             Apply(platform, "good login", settings);
             Thread.Sleep(6000);
             Console.WriteLine("tokens issued by the sign-in service: " + gateway.TokensIssued + " (this login's token and its renewal)");
+
+            // A typed token instead of the account: one the gateway did not sign, then one it did.
+            settings["username"] = settings["password"] = "";
+            settings["token"] = "not.a.token";
+            Apply(platform, "typed token the gateway refuses", settings);
+            settings["token"] = gateway.IssueToken();
+            Apply(platform, "typed token", settings);
             platform.Dispose();
             return 0;
         }
