@@ -29,9 +29,9 @@ namespace Tests
         }
 
         [Fact]
-        public void LinksPairsTheSensorsAndPollsNewReadings()
+        public void LinksPairsTheSensorsAndPollsNewReadingsUntilUnloaded()
         {
-            using var host = new Host();
+            var host = new Host();
             Assert.Empty(host.Apply().Errors);
             Assert.True(host.Saw(Linked));
 
@@ -48,10 +48,16 @@ namespace Tests
             var energy = sensors["production"].powerMeter.energy;
             Assert.True(SpinWait.SpinUntil(() => Power("production") != produced, 12000), "no new reading on the next poll");
             Assert.True(sensors["production"].powerMeter.energy > energy);
+
+            // Unloaded by the host, the driver polls no more.
+            host.Dispose();
+            produced = Power("production");
+            Thread.Sleep(6000);
+            Assert.Equal(produced, Power("production"));
         }
 
         [Fact]
-        public void BadSettingsAreReportedAndLinkNothing()
+        public void BadSettingsAreReportedAndLinkNothingUntilMended()
         {
             using var host = new Host();
             host.Settings["ipaddress"] = "";
@@ -69,7 +75,17 @@ namespace Tests
             Assert.True(host.Saw("No Enphase gateway answers at '127.0.0.1'"));
             Assert.True(host.Saw("link ended, 0 devices"));
             Assert.Equal(1, host.Count("link begun"));
+
+            // Something answers there, but no gateway: the address field shows the error.
+            host.Settings["ipport"] = Host.CloudPort.ToString();
+            Assert.Equal(new[] { "ipaddress" }, host.Apply().Errors.Keys);
+            Assert.Equal(1, host.Count("link begun"));
             Assert.Empty(host.Sensors());
+
+            // Mended settings clear the error and link.
+            host.Settings["ipport"] = Host.GatewayPort.ToString();
+            Assert.Empty(host.Apply().Errors);
+            Assert.True(host.Saw(Linked));
         }
 
         [Fact]
@@ -91,6 +107,15 @@ namespace Tests
                 Assert.True(host.Saw(Linked));
             }
             Assert.Equal(issued + 1, gateway.TokensIssued);
+
+            // The token is kept for its account and address: another account signs in itself.
+            using (var host = new Host())
+            {
+                kept["username"] = "neighbour@example.com";
+                host.Apply(kept);
+                Assert.True(host.Saw("Enlighten refused the email address and password"));
+                Assert.Equal(0, host.Count("link begun"));
+            }
         }
 
         [Fact]
