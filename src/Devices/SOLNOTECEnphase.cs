@@ -805,7 +805,7 @@ namespace SOLNOTEC.Devices {
                 if (generation != fGeneration) return false; // Disposed during identify
                 if (needsToken && !getToken()) return false;
 
-                JObject info = get("/info.json", false) as JObject;
+                JObject info = get("/production.json", false) as JObject;
                 if (info == null && generation == fGeneration && lastHttpStatus == 404)
                     info = synthesizeInfo();
 
