@@ -160,6 +160,7 @@ namespace SOLNOTEC.BaseClass
         public bool usageTodayReported { get; set; }
 
         public bool hasUsageMonth { get; set; }
+        public double usageMonth { get; set; }
         public bool usageMonthReported { get; set; }
 
         public DateTime usageSince { get; set; }

@@ -950,7 +950,7 @@ namespace SOLNOTEC.SDK.Device {
                 if (solnotecEntity.lastSeen != DateTime.MinValue)
                     luiUIText.Add(solnotecEntity.lastSeen.Date == DateTime.Today 
                         ? $"Seen: {solnotecEntity.lastSeen:t}" 
-                        : $"Seen: {solnotecEntity.lastSeen:ddd t} ");
+                        : $"Seen: {solnotecEntity.lastSeen:ddd} {solnotecEntity.lastSeen:t} ");
  
                 return luiUIText;
             }
@@ -1004,9 +1004,9 @@ namespace SOLNOTEC.SDK.Device {
 
             var waterMeter = solnotecEntity.waterMeter;
             if (waterMeter != null) {
-                establish(waterMeter.hasFlowRate,         waterMeter.flowRateReported,   u9,  () => $"flow: {formattedFlow(waterMeter.flowRate)}");
+                establish(waterMeter.hasFlowRate,         waterMeter.flowRateReported,   u9,  () => formattedFlow(waterMeter.flowRate));
                 establish(waterMeter.hasUsageToday,       waterMeter.usageTodayReported, uw,  () => $"today: {formattedUsage(waterMeter.usageToday)}");
-                establish(waterMeter.hasUsageMonth,       waterMeter.usageMonthReported, my,  () => $"month: {(waterMeter.usageToday)}, since:{(waterMeter.usageSince)}");
+                establish(waterMeter.hasUsageMonth,       waterMeter.usageMonthReported, my,  () => $"month: {(waterMeter.usageMonth)}, since:{(waterMeter.usageSince)}");
             }
             
             var gasMeter = solnotecEntity.gasMeter;
