@@ -925,6 +925,9 @@ namespace SOLNOTEC.Support
                 {
                     runner.CloseHandshake();
                 }
+                catch
+                {
+                }
                 finally
                 {
                     _sendLock.Release();
