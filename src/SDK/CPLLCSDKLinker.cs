@@ -253,7 +253,10 @@ public class CPLLCSDKLinker : IDisposable
 		{
 			lock (specimen)
 			{
-				linkThread = null;
+				if (ReferenceEquals(linkThread, Thread.CurrentThread))
+				{
+					linkThread = null;
+				}
 			}
 		}
 	}
