@@ -309,6 +309,7 @@ namespace SOLNOTEC.SDK.Device
             screen?.Dispose();
             pinCode?.Dispose();
             power?.Dispose();
+            setFlame?.Dispose();
             fan?.Dispose();
             setFan?.Dispose();
             light1Level?.Dispose();
