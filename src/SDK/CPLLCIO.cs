@@ -1282,7 +1282,7 @@ namespace SOLNOTEC.SDK
 		/// </summary>
 		private ConfigurationItemDefinition addNumber( String id, String title, long value, String usage, bool required, bool readOnly, String[] parameters )
 		{
-			attributes[id] = new SOLNOTECAttribute<long>(id);
+			attributes[id] = new SOLNOTECAttribute<long>(id){Value=value, Changed = false};
 			var definition = new ConfigurationItemDefinition
 			{
 				Id = id, Title = title, Description = title, Persistent = required, Required = required, 
@@ -1293,7 +1293,7 @@ namespace SOLNOTEC.SDK
 		}
 		private ConfigurationItemDefinition addString( String id, String title, String value, String usage, bool required, bool readOnly, String[] parameters )
 		{
-			attributes[id] = new SOLNOTECAttribute<String>(id);
+			attributes[id] = new SOLNOTECAttribute<String>(id){Value=value, Changed = false};
 			var definition = new ConfigurationItemDefinition
 			{
 				Id = id, Title = title, Description = title, Persistent = required, Required = required, 
