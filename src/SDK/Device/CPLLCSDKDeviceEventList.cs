@@ -89,12 +89,7 @@ namespace SOLNOTEC.SDK.Device
       }
       catch (Exception ex)
       {
-        // The delegate is copied to a local before the null check so the check and the call see
-        // the same value.
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + (this.device?.Name) + "' Issue in constructor", ex);
+        this.onException?.Invoke("'" + (this.device?.Name) + "' Issue in constructor", ex);
       }
     }
 
@@ -105,7 +100,7 @@ namespace SOLNOTEC.SDK.Device
         // Console output is returned when there is no owner or the owner is testing; otherwise the
         // getter yields null and every "onConsole" log call in this class is skipped, although the
         // setter always stores the value.
-        return this.owner?.isTesting ?? true ? this.onDeviceConsole : (Action<string>) null;
+        return this.owner?.isTesting ?? true ? this.onDeviceConsole : null;
       }
       set
       {
@@ -127,16 +122,12 @@ namespace SOLNOTEC.SDK.Device
     {
       try
       {
-        Action<string> onDeviceConsole = this.onConsole;
-        if (onDeviceConsole != null)
-          onDeviceConsole(string.Format("{0} Device {1} (b) linked, test = {2}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) this.settings.isTesting));
+        this.onConsole?.Invoke(string.Format("{0} Device {1} (b) linked, test = {2}", "CPLLCSDKDeviceEventList.cs", this.device.Name, this.settings.isTesting));
         // Connects the enable/disable helper so state changes reach enableDisableUI.
-        CPLLCSDKExtensionBase.linkEnableDisable(this.owner, this.statusDevice, this.device, new Action<bool>(this.enableDisableUI), this.onDeviceConsole, this.onException, "CPLLCSDKDeviceEventList.cs");
+        CPLLCSDKExtensionBase.linkEnableDisable(this.owner, this.statusDevice, this.device, this.enableDisableUI, this.onDeviceConsole, this.onException, "CPLLCSDKDeviceEventList.cs");
         this.screenSettings.onConsole = this.onDeviceConsole;
-        CPLLCSDKExtensionUIScreen screenSettings = this.screenSettings;
-        // Delegate.Combine appends this handler, keeping any handlers the screen helper already
-        // had.
-        screenSettings.onException = (Action<string, Exception>) Delegate.Combine((Delegate) screenSettings.onException, (Delegate) this.onException);
+        // Appends this handler, keeping any handlers the screen helper already had.
+        this.screenSettings.onException += this.onException;
         // updateUIInitialize sets owner.isInitialized, so the following updateUI does not run
         // initialization a second time.
         this.updateUIInitialize();
@@ -144,18 +135,13 @@ namespace SOLNOTEC.SDK.Device
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + this.device.Name + "' Link issue", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Link issue", ex);
       }
     }
 
     public void licenseStateChanged(bool state)
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(string.Format("{0} Device {1} licensed = {2}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) state));
+      this.onConsole?.Invoke(string.Format("{0} Device {1} licensed = {2}", "CPLLCSDKDeviceEventList.cs", this.device.Name, state));
       this.setDeviceOnline(state);
     }
 
@@ -168,55 +154,43 @@ namespace SOLNOTEC.SDK.Device
     /// Builds the key shared by the slot's configuration attribute and its driver event, for
     /// example 3 gives "triggerEvent3".
     /// </summary>
-    private static string index2Name(int index) => string.Format("triggerEvent{0}", (object) index);
+    private static string index2Name(int index) => string.Format("triggerEvent{0}", index);
 
     public void establishAttributes(
       DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
     {
       try
       {
-        Action<string> onDeviceConsole = this.onConsole;
-        if (onDeviceConsole != null)
-          onDeviceConsole(string.Format("{0} Device {1} (b) attribute, test = {2}, quantity = {3}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) this.owner.isTesting, (object) this.number));
+        this.onConsole?.Invoke(string.Format("{0} Device {1} (b) attribute, test = {2}, quantity = {3}", "CPLLCSDKDeviceEventList.cs", this.device.Name, this.owner.isTesting, this.number));
         // Everything added up to endExtension below is grouped into one extension, and
         // endExtension applies it through func.
         this.owner.beginExtension(true, false);
         this.screenSettings.establishAttributes();
         this.owner.nd.addString("uiImage", "UI Icon", "/html/reset.png", this.settings.iconClose, false, false);
-        int num1 = 1;
-        while (num1 <= this.number)
+        for (int index = 1; index <= this.number; ++index)
         {
           // Chooses per slot between a parameter-set attribute and a text attribute; hasParameters
           // gives the same answer for every slot.
           if (this.hasParameters())
-            this.owner.nd.addParameters(CPLLCSDKDeviceEventList.index2Name(num1), string.Format("Event Define {0}", (object) num1), this.Parameters, this.Example, string.Empty, false);
+            this.owner.nd.addParameters(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event Define {0}", index), this.Parameters, this.Example, string.Empty, false);
           else
-            this.owner.nd.addString(CPLLCSDKDeviceEventList.index2Name(num1), string.Format("Event String {0}", (object) num1), string.Format("<!-- web: td -->\n  <p>Display text on the panels.</p>\n  <p>If you need quotes use: &amp;quot;</p>\n  <!-- web: / -->\n  <!-- cws: select-td #{{0}}.cr-driver-attribute-textbox-input-main -->\n  {{{{#ifnot {{0}}}}}}\n  {{{{#ifnot _Reserved.DataAvailable}}}}\n  Line 1 goes here try wrapping _Reserved.DataAvailable\n  {{{{/_Reserved.DataAvailable}}}}\n  {{{{#when {{0}} '!=' _Reserved.DataAvailable }}}}\n  No Data Returned.<br/>\n  {{{{/when}}}}<br/>\n  {{{{#when {{0}} '==' _Reserved.DataAvailable }}}}\n  Data returned<br/>\n  {{{{/when}}}}\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}\n  {{{{text}}}}\n  {{{{/if}}}}\n  {{{{#ifnot {{0}}}}}}\n  This div is hidden until {{0}} is filled out\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}{{{{#ifnot {{1}}}}}}\n  Line 2 goes here<br/>\n  {{{{/ifnot}}}}{{{{/if}}}}\n  {{{{#if {{0}}}}}}{{{{#if {{1}}}}}}\n  Line 2 goes here and this replaces the 'Line 2 goes here&lt;br/>'\n  {{{{/if}}}}{{{{/if}}}}\n  <!-- web: / -->\n  <!-- cws: / -->\n", (object) num1, (object) num1), string.Empty, false, false);
-          int num2 = num1 + 1;
-          num1 = num2;
+            this.owner.nd.addString(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event String {0}", index), string.Format("<!-- web: td -->\n  <p>Display text on the panels.</p>\n  <p>If you need quotes use: &amp;quot;</p>\n  <!-- web: / -->\n  <!-- cws: select-td #{{0}}.cr-driver-attribute-textbox-input-main -->\n  {{{{#ifnot {{0}}}}}}\n  {{{{#ifnot _Reserved.DataAvailable}}}}\n  Line 1 goes here try wrapping _Reserved.DataAvailable\n  {{{{/_Reserved.DataAvailable}}}}\n  {{{{#when {{0}} '!=' _Reserved.DataAvailable }}}}\n  No Data Returned.<br/>\n  {{{{/when}}}}<br/>\n  {{{{#when {{0}} '==' _Reserved.DataAvailable }}}}\n  Data returned<br/>\n  {{{{/when}}}}\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}\n  {{{{text}}}}\n  {{{{/if}}}}\n  {{{{#ifnot {{0}}}}}}\n  This div is hidden until {{0}} is filled out\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}{{{{#ifnot {{1}}}}}}\n  Line 2 goes here<br/>\n  {{{{/ifnot}}}}{{{{/if}}}}\n  {{{{#if {{0}}}}}}{{{{#if {{1}}}}}}\n  Line 2 goes here and this replaces the 'Line 2 goes here&lt;br/>'\n  {{{{/if}}}}{{{{/if}}}}\n  <!-- web: / -->\n  <!-- cws: / -->\n", index, index), string.Empty, false, false);
         }
         // Declares the saved value that carries last across restarts.
         this.owner.nd.addSaved<string>("UIState", string.Empty);
         this.statusDevice?.establishAttributes();
-        Action addAttributes = this.addAttributes;
-        if (addAttributes != null)
-          addAttributes();
+        this.addAttributes?.Invoke();
         this.owner.endExtension(func);
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + this.device.Name + "' Attribute issue", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Attribute issue", ex);
       }
     }
 
     public void RetrieveAttributes()
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' Retrieve");
+      this.onConsole?.Invoke("'" + this.device.Name + "' Retrieve");
       this.screenSettings?.retrieveAttributes();
       this.uiHeader = this.owner.nd.getString("uiImage");
       if (string.IsNullOrWhiteSpace(this.uiHeader))
@@ -257,13 +231,11 @@ namespace SOLNOTEC.SDK.Device
     {
       try
       {
-        Action<string> onDeviceConsole = this.onConsole;
-        if (onDeviceConsole != null)
-          onDeviceConsole("'" + this.device.Name + "' Properties");
+        this.onConsole?.Invoke("'" + this.device.Name + "' Properties");
         this.owner.Base.establishPropertiesUI();
         this.owner.Base.establishPropertiesMain();
         // Publishes propEventQuantity with the value true.
-        this.owner.Properties["propEventQuantity"] = (ICPLLCProperty) new SOLNOTECProperty<bool>(this.owner, "propEventQuantity", (string) null, (string) null, (string) null, (string) null, false, true, false, (string) null, (string) null, (string) null, (DriverEntityValueRange) null, (string) null)
+        this.owner.Properties["propEventQuantity"] = new SOLNOTECProperty<bool>(this.owner, "propEventQuantity", null, null, null, null, false, true, false, null, null, null, null, null)
         {
           Value = true
         };
@@ -271,30 +243,23 @@ namespace SOLNOTEC.SDK.Device
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + this.device.Name + "' Properties", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Properties", ex);
       }
     }
 
     public void establishActions()
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' Actions");
+      this.onConsole?.Invoke("'" + this.device.Name + "' Actions");
       this.statusDevice?.establishActions();
       // The UI state action is wired here, but its handler only logs.
-      SOLNOTECAction.UI(this.owner, "actionUIState").onExecuted += new Action<string, IDictionary<string, DriverEntityValue>>(this.establishUIState);
+      SOLNOTECAction.UI(this.owner, "actionUIState").onExecuted += this.establishUIState;
     }
 
     public void establishEvents()
     {
       try
       {
-        Action<string> onDeviceConsole = this.onConsole;
-        if (onDeviceConsole != null)
-          onDeviceConsole("'" + this.device.Name + "' Events");
+        this.onConsole?.Invoke("'" + this.device.Name + "' Events");
         this.statusDevice?.establishEvents();
         for (int index = 1; index <= this.number; ++index)
         {
@@ -308,24 +273,19 @@ namespace SOLNOTEC.SDK.Device
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + this.device.Name + "' Events", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Events", ex);
       }
     }
 
     private string eventIndex2Name(int index)
     {
       // For example, index 2 with value "Movie" gives "2-Movie"; index must be 1..number.
-      return string.Format("{0}-{1}", (object) index, (object) this.valueData[index - 1]);
+      return string.Format("{0}-{1}", index, this.valueData[index - 1]);
     }
 
     public string[] getValues(int index)
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(string.Format("{0} Device {1} (r) getValue index {2}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) index));
+      this.onConsole?.Invoke(string.Format("{0} Device {1} (r) getValue index {2}", "CPLLCSDKDeviceEventList.cs", this.device.Name, index));
       // Out-of-range indexes and slots not yet retrieved both return an empty array rather than
       // null.
       if (index < 1 || index > this.number)
@@ -335,9 +295,7 @@ namespace SOLNOTEC.SDK.Device
 
     public bool trigger(int index)
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(string.Format("{0} Device {1} (r) trigger index {2}, licensed {3}, enabled {4}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) index, (object) this.owner.isLicensed, (object) this.owner.isEnabled));
+      this.onConsole?.Invoke(string.Format("{0} Device {1} (r) trigger index {2}, licensed {3}, enabled {4}", "CPLLCSDKDeviceEventList.cs", this.device.Name, index, this.owner.isLicensed, this.owner.isEnabled));
       try
       {
         // The event fires only for an in-range index while the owner is licensed and enabled;
@@ -355,53 +313,41 @@ namespace SOLNOTEC.SDK.Device
         this.owner.nd.storeSaved<string>("UIState", this.Last, null);
         // Refreshes the panel titles so they show the event just fired.
         this.establishUIInitialize();
-        Action<int, string> onEventRaised = this.onEventRaised;
-        if (onEventRaised != null)
-          onEventRaised(index, this.valueData[index - 1]);
+        this.onEventRaised?.Invoke(index, this.valueData[index - 1]);
         return true;
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return false;
-        onException("'" + this.device.Name + "' Issue Trigger()", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Issue Trigger()", ex);
       }
       return false;
     }
 
     public int trigger(string events)
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' TriggerAll: " + events + " (r)");
-      int num = 0;
+      this.onConsole?.Invoke("'" + this.device.Name + "' TriggerAll: " + events + " (r)");
+      int fired = 0;
       // A null list fires nothing. Each listed number is tried in order, duplicates included, and
       // only successes are counted. For example, with 20 slots, [1, 5, 30] returns 1 if slot 5 is
       // empty, since 30 is out of range.
-      foreach (int number in SOLNOTECString.toEvents(events) ?? new List<int>())
+      foreach (int index in SOLNOTECString.toEvents(events) ?? new List<int>())
       {
-        if (this.trigger(number))
-          ++num;
+        if (this.trigger(index))
+          ++fired;
       }
-      return num;
+      return fired;
     }
 
     public void handleInitialization()
     {
       try
       {
-        Action<string> onDeviceConsole = this.onConsole;
-        if (onDeviceConsole != null)
-          onDeviceConsole("'" + this.device.Name + "' Initialize UI");
+        this.onConsole?.Invoke("'" + this.device.Name + "' Initialize UI");
         this.establishUIInitialize();
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException == null)
-          return;
-        onException("'" + this.device.Name + "' Initialize UI", ex);
+        this.onException?.Invoke("'" + this.device.Name + "' Initialize UI", ex);
       }
     }
 
@@ -410,11 +356,9 @@ namespace SOLNOTEC.SDK.Device
       // The title is the last fired event, or the configured default title before any event has
       // fired.
       string uiTitle = string.IsNullOrEmpty(this.Last) ? this.settings.uiTitle : this.Last;
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' Initialize UI, header = " + this.uiHeader + " title = " + uiTitle);
+      this.onConsole?.Invoke("'" + this.device.Name + "' Initialize UI, header = " + this.uiHeader + " title = " + uiTitle);
       // The batched update publishes the four property changes together rather than one at a time.
-      using (((BaseDriverEntity) this.owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+      using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         ((SOLNOTECProperty<string>) this.owner.Properties["actionUIConfigurationUiProgram"]).Value = this.uiHeader;
         ((SOLNOTECProperty<string>) this.owner.Properties["propUITitleBefore"]).Value = uiTitle;
@@ -425,9 +369,7 @@ namespace SOLNOTEC.SDK.Device
 
     public void enableDisableUI(bool state)
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(string.Format("{0} Device {1} disable/enable {2}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) state));
+      this.onConsole?.Invoke(string.Format("{0} Device {1} disable/enable {2}", "CPLLCSDKDeviceEventList.cs", this.device.Name, state));
       // Disabled state shows the disabled page with a forced message and skips the title refresh
       // below.
       string strData = state ? this.enabledUI() : this.disabledUI();
@@ -440,9 +382,7 @@ namespace SOLNOTEC.SDK.Device
 
     private string enabledUI()
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(string.Format("{0} Device {1} enabledUI, home = {2} room = {3}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) this.settings.hasHome, (object) this.settings.hasRoom));
+      this.onConsole?.Invoke(string.Format("{0} Device {1} enabledUI, home = {2} room = {3}", "CPLLCSDKDeviceEventList.cs", this.device.Name, this.settings.hasHome, this.settings.hasRoom));
       // The enabled page is a header, an empty "EventList" page body and a footer.
       return CPLLCSDKUIX.uiHeader(this.settings.hasHome, this.settings.hasRoom, true, true, false) + CPLLCSDKUIX.uiPageBegin("EventList", true) + CPLLCSDKUIX.uiPageEnd() + CPLLCSDKUIX.uiFooter(string.Empty);
     }
@@ -454,9 +394,7 @@ namespace SOLNOTEC.SDK.Device
 
     public void update()
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' Update Property/Value");
+      this.onConsole?.Invoke("'" + this.device.Name + "' Update Property/Value");
       // Online status follows the licence state before updateUI runs its own checks.
       this.setDeviceOnline(this.owner.isLicensed);
       this.updateUI();
@@ -464,10 +402,8 @@ namespace SOLNOTEC.SDK.Device
 
     public void updateUIInitialize()
     {
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole("'" + this.device.Name + "' UI Init, title: " + this.settings.uiTitle);
-      using (((BaseDriverEntity) this.owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+      this.onConsole?.Invoke("'" + this.device.Name + "' UI Init, title: " + this.settings.uiTitle);
+      using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         ((SOLNOTECProperty<string>) this.owner.Properties["propUIResetTitle"]).Value = this.settings.uiTitle;
         this.statusDevice?.initializeUI();
@@ -478,10 +414,7 @@ namespace SOLNOTEC.SDK.Device
 
     public void updateUI()
     {
-      string formatted1 = string.Format("{0} Device {1} updateUI error state = {2} and initializing {3} and licensed {4} and enabled {5}", (object) "CPLLCSDKDeviceEventList.cs", (object) this.device.Name, (object) this.owner.Base._hasError, (object) this.owner.initializing, (object) this.owner.isLicensed, (object) this.owner.isEnabled);
-      Action<string> onDeviceConsole = this.onConsole;
-      if (onDeviceConsole != null)
-        onDeviceConsole(formatted1);
+      this.onConsole?.Invoke(string.Format("{0} Device {1} updateUI error state = {2} and initializing {3} and licensed {4} and enabled {5}", "CPLLCSDKDeviceEventList.cs", this.device.Name, this.owner.Base._hasError, this.owner.initializing, this.owner.isLicensed, this.owner.isEnabled));
       // Nothing is done while the base device reports an error or the owner is still initializing.
       if (this.owner.Base._hasError || this.owner.initializing)
         return;
@@ -496,12 +429,9 @@ namespace SOLNOTEC.SDK.Device
 
     private void establishUIState(string sigName, IDictionary<string, DriverEntityValue> param)
     {
-      Action<string> onDeviceConsole = this.onConsole;
       // The handler has no effect beyond this log line, and it is silent when console output is
       // off.
-      if (onDeviceConsole == null)
-        return;
-      onDeviceConsole("'" + this.device.Name + "' Act->UIState does nothing");
+      this.onConsole?.Invoke("'" + this.device.Name + "' Act->UIState does nothing");
     }
   }
 }
