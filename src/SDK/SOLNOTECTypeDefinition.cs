@@ -64,22 +64,22 @@ public static class SOLNOTECTypeDefinition
 			return id;
 		}
 
-		var type1 = new SOLNOTECTypeDefinition<object>(owner, id, nullable);
+		var definition = new SOLNOTECTypeDefinition<object>(owner, id, nullable);
 		// Stored before its members are walked, so a member that refers back to this type finds
 		// the id at the ContainsKey check instead of recursing without end.
-		owner.TypeDefinitions[id] = type1;
+		owner.TypeDefinitions[id] = definition;
 		foreach (var member in SOLNOTECEntityConvert.members(nullable))
 		{
 			var memberType = SOLNOTECEntityConvert.memberType(member.Value);
 			// Registers nested types first; the returned id is discarded because AddProperty
 			// derives the reference again from the type.
 			_ = SOLNOTECTypeDefinition.FromType(owner, memberType, null);
-			type1.AddProperty(member.Key, memberType);
+			definition.AddProperty(member.Key, memberType);
 		}
 
 		// Create runs after every property has been added, because it copies the property list at
 		// that moment.
-		type1.Create();
+		definition.Create();
 		return id;
 	}
 
@@ -255,14 +255,14 @@ public class SOLNOTECTypeDefinition<T> : ICPLLCTypeDefinition
 		// name itself as the label.
 		foreach (var name in Enum.GetNames(enumType))
 		{
-			var x = SOLNOTECEntityConvert.wireValue(enumType, name);
-			if (null==x)
+			var wire = SOLNOTECEntityConvert.wireValue(enumType, name);
+			if (null==wire)
 			{
 				AddAvailableValues(new List<string>{name});
 				continue;
 			}
 
-			_availableValues.Add(new DriverEntityAvailableValue(x, new DriverEntityLocalizedString(x, null), false));
+			_availableValues.Add(new DriverEntityAvailableValue(wire, new DriverEntityLocalizedString(wire, null), false));
 		}
 	}
 
@@ -274,8 +274,7 @@ public class SOLNOTECTypeDefinition<T> : ICPLLCTypeDefinition
 		{
 			var value = SOLNOTECEntityConvert.camelCase(availableValue);
 			var localizedString = new DriverEntityLocalizedString(availableValue, null);
-			var value2 = new DriverEntityAvailableValue(value, localizedString, false);
-			_availableValues.Add(value2);
+			_availableValues.Add(new DriverEntityAvailableValue(value, localizedString, false));
 		}
 	}
 
@@ -310,20 +309,20 @@ public class SOLNOTECTypeDefinition<T> : ICPLLCTypeDefinition
 
 		// describe yields the value type, the item value type, and the type and item-type ids;
 		// explicit typeRef and itemTypeRef arguments override those ids.
-		SOLNOTECEntityConvert.describe(type, out var driverEntityValueType, out var driverEntityValueType2, out var text, out var text2);
+		SOLNOTECEntityConvert.describe(type, out var valueType, out var itemValueType, out var typeId, out var itemTypeId);
 
-		text = typeRef ?? text;
-		text2 = itemTypeRef ?? text2;
+		typeId = typeRef ?? typeId;
+		itemTypeId = itemTypeRef ?? itemTypeId;
 
 		// An inline definition is built only when no type id is known; with an id the property
 		// just refers to that registered type, and units are then not used.
-		var typeDefinition = null==text ? new DriverEntityTypeDefinition(driverEntityValueType, driverEntityValueType2, text2, null, units, null, null) : null;
+		var typeDefinition = null==typeId ? new DriverEntityTypeDefinition(valueType, itemValueType, itemTypeId, null, units, null, null) : null;
 
-		var driverEntityPropertyDefinition = new DriverEntityPropertyDefinition(default(DriverEntityLocalizedString), text, typeDefinition, rangeProperty, relativeRange, null, availableValues);
+		var driverEntityPropertyDefinition = new DriverEntityPropertyDefinition(default(DriverEntityLocalizedString), typeId, typeDefinition, rangeProperty, relativeRange, null, availableValues);
 
 		_properties.Add(new KeyValuePair<string, DriverEntityPropertyDefinition>(name, driverEntityPropertyDefinition));
 
-		this.onConsole?.Invoke(string.Format("TypeDefinition {0} property {1}: {2} {3} {4} {5}", Name, name, driverEntityValueType, driverEntityValueType2, text, text2));
+		this.onConsole?.Invoke(string.Format("TypeDefinition {0} property {1}: {2} {3} {4} {5}", Name, name, valueType, itemValueType, typeId, itemTypeId));
 	}
 
 	public void Create()
@@ -338,9 +337,9 @@ public class SOLNOTECTypeDefinition<T> : ICPLLCTypeDefinition
 		// type through SOLNOTECGetType.
 		var valueType = SOLNOTECGetType.getPropertyType<T>();
 		var typeDefinition = new DriverEntityTypeDefinition(SOLNOTECGetType.getDriverEntityValueType<T>(getOwner(), valueType), default(DriverEntityValueType), null, null, null, availableValues, properties);
-		var driverEntityTypeDefinition = new CPLLCSDKEntityTypeInstance(typeDefinition, getDefinedType());
+		var typeInstance = new CPLLCSDKEntityTypeInstance(typeDefinition, getDefinedType());
 		// Registered under Name, which Remove later uses to take the definition off the entity.
-		getEntity().AddTypeReference(Name, driverEntityTypeDefinition);
+		getEntity().AddTypeReference(Name, typeInstance);
 
 		this.onConsole?.Invoke("TypeDefinition " + Name + " created");
 	}
@@ -349,9 +348,7 @@ public class SOLNOTECTypeDefinition<T> : ICPLLCTypeDefinition
 	{
 		this.onConsole?.Invoke("TypeDefinition " + Name + " Remove");
 
-		var attributeEntity = getEntity();
-
-		attributeEntity.RemoveTypeReference(Name);
+		getEntity().RemoveTypeReference(Name);
 	}
 }
 }
