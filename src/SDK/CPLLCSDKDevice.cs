@@ -39,7 +39,6 @@ namespace SOLNOTEC.SDK
         public bool _hasError { get; protected set; }
 
         public CPLLCIO Configuration { get; protected set; }
-        public CPLLCIO nd { get { return Configuration; } }
         public CPLLCSDKDevice Base { get; protected set; }
         public ReflectedAttributeDriverEntity Entity { get; protected set; }
         public CPLLCSDKDeviceSettings Settings { get; protected set; }

@@ -74,9 +74,9 @@ public class CPLLCSDKRestartNotice : IDisposable
 		// defaults.
 		parameterCount = Math.Max(2, parameters == null ? 0 : parameters.Length);
 
-		owner.nd.addBoolean("display", "Display Notice", "If checked, displays " + what + " when the system is operating normally.", false, false, false);
+		owner.Configuration.addBoolean("display", "Display Notice", "If checked, displays " + what + " when the system is operating normally.", false, false, false);
 
-		owner.nd.addParameters("arguments", "Arguments", parameters, example, string.Empty, false);
+		owner.Configuration.addParameters("arguments", "Arguments", parameters, example, string.Empty, false);
 	}
 
 	public void notify()
@@ -94,12 +94,12 @@ public class CPLLCSDKRestartNotice : IDisposable
 
 			notified = true;
 
-			if (!owner.nd.getBool("display"))
+			if (!owner.Configuration.getBool("display"))
 			{
 	return;
 			}
 
-			var values = owner.nd.getParameters("arguments", Math.Max(2, parameterCount));
+			var values = owner.Configuration.getParameters("arguments", Math.Max(2, parameterCount));
 
 			if (0==values[0].Length)
 			{

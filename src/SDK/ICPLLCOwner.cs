@@ -15,10 +15,9 @@ namespace SOLNOTEC.SDK
         bool isInitialized { get; set; }
         bool initializing { get; }
         /// <summary>
-        /// The configuration of this owner; nd is the same object under its short name.
+        /// The configuration of this owner.
         /// </summary>
         CPLLCIO Configuration { get; }
-        CPLLCIO nd { get; }
         CPLLCSDKDevice Base { get; }
         ReflectedAttributeDriverEntity Entity { get; }
         SOLNOTEC.SDK.Device.CPLLCSDKDeviceSettings Settings { get; }

@@ -166,18 +166,18 @@ namespace SOLNOTEC.SDK.Device
         // endExtension applies it through func.
         this.owner.beginExtension(true, false);
         this.screenSettings.establishAttributes();
-        this.owner.nd.addString("uiImage", "UI Icon", "/html/reset.png", this.settings.iconClose, false, false);
+        this.owner.Configuration.addString("uiImage", "UI Icon", "/html/reset.png", this.settings.iconClose, false, false);
         for (int index = 1; index <= this.number; ++index)
         {
           // Chooses per slot between a parameter-set attribute and a text attribute; hasParameters
           // gives the same answer for every slot.
           if (this.hasParameters())
-            this.owner.nd.addParameters(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event Define {0}", index), this.Parameters, this.Example, string.Empty, false);
+            this.owner.Configuration.addParameters(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event Define {0}", index), this.Parameters, this.Example, string.Empty, false);
           else
-            this.owner.nd.addString(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event String {0}", index), string.Format("<!-- web: td -->\n  <p>Display text on the panels.</p>\n  <p>If you need quotes use: &amp;quot;</p>\n  <!-- web: / -->\n  <!-- cws: select-td #{{0}}.cr-driver-attribute-textbox-input-main -->\n  {{{{#ifnot {{0}}}}}}\n  {{{{#ifnot _Reserved.DataAvailable}}}}\n  Line 1 goes here try wrapping _Reserved.DataAvailable\n  {{{{/_Reserved.DataAvailable}}}}\n  {{{{#when {{0}} '!=' _Reserved.DataAvailable }}}}\n  No Data Returned.<br/>\n  {{{{/when}}}}<br/>\n  {{{{#when {{0}} '==' _Reserved.DataAvailable }}}}\n  Data returned<br/>\n  {{{{/when}}}}\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}\n  {{{{text}}}}\n  {{{{/if}}}}\n  {{{{#ifnot {{0}}}}}}\n  This div is hidden until {{0}} is filled out\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}{{{{#ifnot {{1}}}}}}\n  Line 2 goes here<br/>\n  {{{{/ifnot}}}}{{{{/if}}}}\n  {{{{#if {{0}}}}}}{{{{#if {{1}}}}}}\n  Line 2 goes here and this replaces the 'Line 2 goes here&lt;br/>'\n  {{{{/if}}}}{{{{/if}}}}\n  <!-- web: / -->\n  <!-- cws: / -->\n", index, index), string.Empty, false, false);
+            this.owner.Configuration.addString(CPLLCSDKDeviceEventList.index2Name(index), string.Format("Event String {0}", index), string.Format("<!-- web: td -->\n  <p>Display text on the panels.</p>\n  <p>If you need quotes use: &amp;quot;</p>\n  <!-- web: / -->\n  <!-- cws: select-td #{{0}}.cr-driver-attribute-textbox-input-main -->\n  {{{{#ifnot {{0}}}}}}\n  {{{{#ifnot _Reserved.DataAvailable}}}}\n  Line 1 goes here try wrapping _Reserved.DataAvailable\n  {{{{/_Reserved.DataAvailable}}}}\n  {{{{#when {{0}} '!=' _Reserved.DataAvailable }}}}\n  No Data Returned.<br/>\n  {{{{/when}}}}<br/>\n  {{{{#when {{0}} '==' _Reserved.DataAvailable }}}}\n  Data returned<br/>\n  {{{{/when}}}}\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}\n  {{{{text}}}}\n  {{{{/if}}}}\n  {{{{#ifnot {{0}}}}}}\n  This div is hidden until {{0}} is filled out\n  {{{{/ifnot}}}}\n  {{{{#if {{0}}}}}}{{{{#ifnot {{1}}}}}}\n  Line 2 goes here<br/>\n  {{{{/ifnot}}}}{{{{/if}}}}\n  {{{{#if {{0}}}}}}{{{{#if {{1}}}}}}\n  Line 2 goes here and this replaces the 'Line 2 goes here&lt;br/>'\n  {{{{/if}}}}{{{{/if}}}}\n  <!-- web: / -->\n  <!-- cws: / -->\n", index, index), string.Empty, false, false);
         }
         // Declares the saved value that carries last across restarts.
-        this.owner.nd.addSaved<string>("UIState", string.Empty);
+        this.owner.Configuration.addSaved<string>("UIState", string.Empty);
         this.statusDevice?.establishAttributes();
         this.addAttributes?.Invoke();
         this.owner.endExtension(func);
@@ -192,7 +192,7 @@ namespace SOLNOTEC.SDK.Device
     {
       this.onConsole?.Invoke("'" + this.device.Name + "' Retrieve");
       this.screenSettings?.retrieveAttributes();
-      this.uiHeader = this.owner.nd.getString("uiImage");
+      this.uiHeader = this.owner.Configuration.getString("uiImage");
       if (string.IsNullOrWhiteSpace(this.uiHeader))
         this.uiHeader = this.settings.iconClose;
       for (int index = 1; index <= this.number; ++index)
@@ -202,12 +202,12 @@ namespace SOLNOTEC.SDK.Device
         // Parameter mode reads Parameters.Length values.
         this.allParameters[index - 1] = !this.hasParameters() ? new string[1]
         {
-          (this.owner.nd.getString(CPLLCSDKDeviceEventList.index2Name(index)) ?? string.Empty).Trim()
-        } : this.owner.nd.getParameters(CPLLCSDKDeviceEventList.index2Name(index), this.Parameters.Length);
+          (this.owner.Configuration.getString(CPLLCSDKDeviceEventList.index2Name(index)) ?? string.Empty).Trim()
+        } : this.owner.Configuration.getParameters(CPLLCSDKDeviceEventList.index2Name(index), this.Parameters.Length);
         this.valueData[index - 1] = this.allParameters[index - 1][0];
       }
       // Restores the last fired event label saved by trigger, falling back to empty.
-      this.last = this.owner.nd.getSaved<string>("UIState", string.Empty) ?? string.Empty;
+      this.last = this.owner.Configuration.getSaved<string>("UIState", string.Empty) ?? string.Empty;
       this.statusDevice?.retrieveAttributes();
       // Without a status helper the UI is always shown enabled.
       if (this.statusDevice != null)
@@ -310,7 +310,7 @@ namespace SOLNOTEC.SDK.Device
         // Recorded only after Trigger returns; if Trigger throws, last and the saved state are
         // unchanged and the method returns false.
         this.last = this.eventIndex2Name(index);
-        this.owner.nd.storeSaved<string>("UIState", this.Last, null);
+        this.owner.Configuration.storeSaved<string>("UIState", this.Last, null);
         // Refreshes the panel titles so they show the event just fired.
         this.establishUIInitialize();
         this.onEventRaised?.Invoke(index, this.valueData[index - 1]);

@@ -46,14 +46,14 @@ namespace SOLNOTEC.SDK.Device
             {
                 if (!reading.Available()) continue;
                 console?.Invoke("reading attribute " + reading.Key);
-                owner.nd.addNumber(reading.Key, reading.Title, "Threshold for " + reading.getText + ", 0 for none", (int)reading.Threshold, false, false);
+                owner.Configuration.addNumber(reading.Key, reading.Title, "Threshold for " + reading.getText + ", 0 for none", (int)reading.Threshold, false, false);
             }
         }
 
         public static void retrieveAttributes(ICPLLCOwner owner, IEnumerable<CPLLCSDKDeviceUIReading> readings, Action<string> console)
         {
             foreach (var reading in readings)
-                if (reading.Available()) reading.Threshold = owner.nd.getLong(reading.Key);
+                if (reading.Available()) reading.Threshold = owner.Configuration.getLong(reading.Key);
         }
 
         /// <summary>

@@ -39,16 +39,16 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            owner.nd.addScreen(settings.hasHome, settings.hasRoom);
-            owner.nd.addMissingUI(settings.hasHome, settings.hasRoom, settings.hasClick, false, settings.hasTileOnly);
+            owner.Configuration.addScreen(settings.hasHome, settings.hasRoom);
+            owner.Configuration.addMissingUI(settings.hasHome, settings.hasRoom, settings.hasClick, false, settings.hasTileOnly);
         }
 
         public override void retrieveAttributes()
         {
-            settings.hasHome = owner.nd.getBool("ui-home");
-            settings.hasRoom = owner.nd.getBool("ui-room");
-            settings.hasClick = owner.nd.getBool("ui-click");
-            settings.hasTileOnly = owner.nd.getBool("ui-only-tile");
+            settings.hasHome = owner.Configuration.getBool("ui-home");
+            settings.hasRoom = owner.Configuration.getBool("ui-room");
+            settings.hasClick = owner.Configuration.getBool("ui-click");
+            settings.hasTileOnly = owner.Configuration.getBool("ui-only-tile");
         }
     }
 
@@ -71,11 +71,11 @@ namespace SOLNOTEC.SDK.Extension
         public bool hasPinCode { get { return code.Length > 0; } }
         public bool isLocked { get { return locked; } }
 
-        public override void establishAttributes() { owner.nd.addPinCode(false); }
+        public override void establishAttributes() { owner.Configuration.addPinCode(false); }
 
         public override void retrieveAttributes()
         {
-            code = (owner.nd.getString("display-code") ?? string.Empty).Trim();
+            code = (owner.Configuration.getString("display-code") ?? string.Empty).Trim();
             locked = hasPinCode;
         }
 

@@ -167,18 +167,18 @@ namespace SOLNOTEC.SDK.Extension
         protected virtual void changed(T value)
         {
             Value = value;
-            if (hasSave) owner.nd.storeSaved(savedKey, value);
+            if (hasSave) owner.Configuration.storeSaved(savedKey, value);
             onValueChanged?.Invoke(value);
         }
 
         public override void establishAttributes()
         {
-            if (hasSave) owner.nd.addSaved(savedKey, value);
+            if (hasSave) owner.Configuration.addSaved(savedKey, value);
         }
 
         public override void retrieveAttributes()
         {
-            if (hasSave && owner.nd.wasReceived(savedKey)) value = owner.nd.getSaved(savedKey, value);
+            if (hasSave && owner.Configuration.wasReceived(savedKey)) value = owner.Configuration.getSaved(savedKey, value);
         }
 
         public override void establishProperties() { property(string.Empty, value); }

@@ -133,8 +133,8 @@ namespace SOLNOTEC.SDK.Platform {
         private void _Paired_configuration() {
             this.applyPage(this._paired, this._device, true);
 
-            // handleInfo runs only when a companion exists and nd.wasReceived("info") is true.
-            if (this._switchInfo != null && nd.wasReceived("info")) this._switchInfo.handleInfo(nd.getBool("info"));
+            // handleInfo runs only when a companion exists and Configuration.wasReceived("info") is true.
+            if (this._switchInfo != null && Configuration.wasReceived("info")) this._switchInfo.handleInfo(Configuration.getBool("info"));
 
             showDisplay();
             onApplied?.Invoke(this);

@@ -77,12 +77,10 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         public IDictionary<string, IPlatformExtension> Paired { get { lock (paired) return new Dictionary<string, IPlatformExtension>(paired); } }
 
-        public CPLLCIO geq() { return Configuration; }
         /// <summary>
         /// The errors found in the step being applied, by item id.
         /// </summary>
-        public Dictionary<string, string> ger() { return errors; }
-        public bool geh() { return isTesting; }
+        public Dictionary<string, string> getErrors() { return errors; }
 
         /// <summary>
         /// Tells the host: its log gets every message, the controller's error log the errors.

@@ -101,26 +101,26 @@ namespace SOLNOTEC.SDK.Enphase.Platform
 
             beginPlatform();
 
-            geq().establishIP(string.Empty, 443);
+            Configuration.establishIP(string.Empty, 443);
 
             establishSOLNOTEC();
 
-            geq().addString(loginUsernameKey, loginUsernameLabel, loginUsernameDefault, string.Empty, false, false);
+            Configuration.addString(loginUsernameKey, loginUsernameLabel, loginUsernameDefault, string.Empty, false, false);
 
-            geq().addString(loginPasswordKey, loginPasswordLabel, loginPasswordDefault, string.Empty, false, false);
+            Configuration.addString(loginPasswordKey, loginPasswordLabel, loginPasswordDefault, string.Empty, false, false);
 
-            geq().addString(tokenKey, tokenLabel, tokenDefault, string.Empty, false, false);
+            Configuration.addString(tokenKey, tokenLabel, tokenDefault, string.Empty, false, false);
 
-            geq().errorsOn(checkConnectivityLabel, loginUsernameKey, loginPasswordKey);
+            Configuration.errorsOn(checkConnectivityLabel, loginUsernameKey, loginPasswordKey);
 
-            geq().errorsOn(checkTokenLabel, tokenKey);
+            Configuration.errorsOn(checkTokenLabel, tokenKey);
 
-            geq().addPollingSeconds(60, 30, 3600, pollingLabel);
+            Configuration.addPollingSeconds(60, 30, 3600, pollingLabel);
 
-            geq().addNativeSensors();
+            Configuration.addNativeSensors();
 
             // Saved-value store shared by saveToken, resetLink and Link_ for tokens.
-            geq().addSaved(tokenFilesTag, string.Empty);
+            Configuration.addSaved(tokenFilesTag, string.Empty);
 
             endPlatform();
         }
@@ -166,7 +166,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
 
             // Uses whatever key Link_ last set, so the token is filed under the username and IP
             // being linked.
-            geq().storeSavedFor(tokenFilesTag, savedTokenKey, token, ConfigurationController);
+            Configuration.storeSavedFor(tokenFilesTag, savedTokenKey, token, ConfigurationController);
         }
 
         private void resetLink(ApplyConfigurationAction action, string stepName)
@@ -176,19 +176,19 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             // Only link or TCP apply steps lead to a relink; every other step is ignored.
             if (!(isLinkStep(action, stepName) || isTcpStep(action, stepName))) return;
 
-            if (ger().Count > 0) return;
+            if (getErrors().Count > 0) return;
 
-            var ip = SOLNOTECEnphase.clean(geq().getString(ipAddressKey));
+            var ip = SOLNOTECEnphase.clean(Configuration.getString(ipAddressKey));
 
-            var port = (int)geq().getLong(portKey);
+            var port = (int)Configuration.getLong(portKey);
 
-            var username = (geq().getString(loginUsernameKey) ?? string.Empty).Trim();
+            var username = (Configuration.getString(loginUsernameKey) ?? string.Empty).Trim();
 
-            var password = geq().getString(loginPasswordKey) ?? string.Empty;
+            var password = Configuration.getString(loginPasswordKey) ?? string.Empty;
 
-            var token = (geq().getString(tokenKey) ?? string.Empty).Trim();
+            var token = (Configuration.getString(tokenKey) ?? string.Empty).Trim();
 
-            var interval = geq().getPollingSeconds();
+            var interval = Configuration.getPollingSeconds();
 
             // Fingerprint of every setting; if it equals linkedKey, nothing changed and no relink
             // happens.
@@ -233,7 +233,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             }
             else
             {
-                if (username.Length > 0 && geq().getSavedFor(tokenFilesTag, savedTokenKey_(username, ip)) == string.Empty)
+                if (username.Length > 0 && Configuration.getSavedFor(tokenFilesTag, savedTokenKey_(username, ip)) == string.Empty)
                 {
                     if (enphase.checkLogin(username, password) == false)
                     {
@@ -292,7 +292,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
 
                 // A saved token is looked up only when a username is set; otherwise an empty
                 // string is passed.
-                enphase.Link(ip, port, username, password, token, username.Length > 0 ? geq().getSavedFor(tokenFilesTag, savedTokenKey) : string.Empty);
+                enphase.Link(ip, port, username, password, token, username.Length > 0 ? Configuration.getSavedFor(tokenFilesTag, savedTokenKey) : string.Empty);
 
                 // If disposal happened during Link, the client is disposed again once Link
                 // returns.
@@ -338,7 +338,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             switch (device)
             {
                 case EnphaseSensor sensor:
-                    return new CPLLCSDKPairedSensor(this, sensor, geh());
+                    return new CPLLCSDKPairedSensor(this, sensor, isTesting);
 
                 default:
                     return null;
