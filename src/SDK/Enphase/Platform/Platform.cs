@@ -2,8 +2,8 @@
  * Connects the controller to a solar gateway. The constructor registers the configuration fields,
  * wires the SOLNOTECEnphase client's callbacks to handlers here, and installs resetLink as the
  * apply handler. On apply, resetLink reads the address, port, credentials, token and polling
- * interval, checks them, and starts Link_ in the background, which hands them to the client. The
- * volatile generation counter and quit flag let a scheduled retry (Link) stop once newer settings
+ * interval, checks them, and starts linkNow in the background, which hands them to the client. The
+ * volatile generation counter and quit flag let a scheduled retry (retryLink) stop once newer settings
  * are applied or the platform is disposed. Devices the client reports come back through
  * pairWithDevice, and tokens it reports are stored per username and IP by saveToken.
  */
@@ -37,19 +37,19 @@ namespace SOLNOTEC.SDK.Enphase.Platform
         };
 
         /// <summary>
-        /// Set by Dispose and read by Link, Link_ and pairWithDevice, which can run off the
+        /// Set by Dispose and read by retryLink, linkNow and pairWithDevice, which can run off the
         /// caller's thread, hence volatile.
         /// </summary>
         private volatile bool quit = false;
         private readonly SOLNOTECEnphase enphase = new SOLNOTECEnphase();
         /// <summary>
-        /// Bumped on every relevant apply; Link compares its captured value to drop stale retries.
+        /// Bumped on every relevant apply; retryLink compares its captured value to drop stale retries.
         /// Example: an apply schedules a retry with 3, a later apply makes this 4, so that retry
         /// returns.
         /// </summary>
         private volatile int generation = 0;
         /// <summary>
-        /// Key under which saveToken stores a token, in the form username:ip; Link_ sets it just
+        /// Key under which saveToken stores a token, in the form username:ip; linkNow sets it just
         /// before linking.
         /// </summary>
         private volatile string savedTokenKey = string.Empty;
@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
 
             Configuration.addNativeSensors();
 
-            // Saved-value store shared by saveToken, resetLink and Link_ for tokens.
+            // Saved-value store shared by saveToken, resetLink and linkNow for tokens.
             Configuration.addSaved(tokenFilesTag, string.Empty);
 
             endPlatform();
@@ -164,7 +164,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
         {
             onConsole?.Invoke(saveTokenToken);
 
-            // Uses whatever key Link_ last set, so the token is filed under the username and IP
+            // Uses whatever key linkNow last set, so the token is filed under the username and IP
             // being linked.
             Configuration.storeSavedFor(tokenFilesTag, savedTokenKey, token, ConfigurationController);
         }
@@ -214,7 +214,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             {
                 noAnswer(ipAddressKey, SOLNOTECEnphase.invalidIPAddress);
 
-                linkAgain(() => Link(ip, port, username, password, token, interval, key, gen));
+                linkAgain(() => retryLink(ip, port, username, password, token, interval, key, gen));
 
                 return;
             }
@@ -233,7 +233,7 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             }
             else
             {
-                if (username.Length > 0 && Configuration.getSavedFor(tokenFilesTag, savedTokenKey_(username, ip)) == string.Empty)
+                if (username.Length > 0 && Configuration.getSavedFor(tokenFilesTag, tokenKeyFor(username, ip)) == string.Empty)
                 {
                     if (enphase.checkLogin(username, password) == false)
                     {
@@ -244,19 +244,18 @@ namespace SOLNOTEC.SDK.Enphase.Platform
                 }
             }
 
-            linkInBackground(key, () => Link_(ip, port, username, password, token, interval));
+            linkInBackground(key, () => linkNow(ip, port, username, password, token, interval));
         }
 
-        private static string savedTokenKey_(string username, string ip)
+        private static string tokenKeyFor(string username, string ip)
         {
             return $@"{username}:{ip}";
         }
 
         /// <summary>
-        /// Retry path: pollingMilliseconds carries the getPollingSeconds value and is assigned to
-        /// pollingSeconds in Link_.
+        /// Retry path: links again once the address answers.
         /// </summary>
-        private void Link(string ip, int port, string username, string password, string token, int pollingMilliseconds, string key, int gen)
+        private void retryLink(string ip, int port, string username, string password, string token, int pollingSeconds, string key, int gen)
         {
             onConsole?.Invoke($@"{debugLabel}{languageToken}: {ip}:{port}");
 
@@ -266,19 +265,19 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             {
                 onError($@"{languageToken}: {ip}:{port}: {SOLNOTECEnphase.invalidIPAddress}");
 
-                linkAgain(() => Link(ip, port, username, password, token, pollingMilliseconds, key, gen));
+                linkAgain(() => retryLink(ip, port, username, password, token, pollingSeconds, key, gen));
 
                 return;
             }
 
             // Generation is checked again because checkAddress may take time while newer settings
             // arrive.
-            if (gen == generation) linkInBackground(key, () => Link_(ip, port, username, password, token, pollingMilliseconds));
+            if (gen == generation) linkInBackground(key, () => linkNow(ip, port, username, password, token, pollingSeconds));
         }
 
-        private void Link_(string ip, int port, string username, string password, string token, int pollingMilliseconds)
+        private void linkNow(string ip, int port, string username, string password, string token, int pollingSeconds)
         {
-            onConsole?.Invoke($@"{debugLabel}{languageToken}: {ip}:{port}: {username}: {token.Length}: {pollingMilliseconds}");
+            onConsole?.Invoke($@"{debugLabel}{languageToken}: {ip}:{port}: {username}: {token.Length}: {pollingSeconds}");
 
             if (quit) return;
 
@@ -286,9 +285,9 @@ namespace SOLNOTEC.SDK.Enphase.Platform
             {
                 // Set before the client links so a token it reports during Link is saved under
                 // this username and IP.
-                savedTokenKey = savedTokenKey_(username, ip);
+                savedTokenKey = tokenKeyFor(username, ip);
 
-                enphase.pollingSeconds = pollingMilliseconds;
+                enphase.pollingSeconds = pollingSeconds;
 
                 // A saved token is looked up only when a username is set; otherwise an empty
                 // string is passed.
