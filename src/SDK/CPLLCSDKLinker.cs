@@ -20,7 +20,7 @@ public class CPLLCSDKLinker : IDisposable
 {
 	public CPLLCSDKLinker(object scope, string host, string module)
 	{
-		this.link = scope;
+		this.scope = scope;
 		this.host = host;
 		this.module = module;
 	}
@@ -38,11 +38,11 @@ public class CPLLCSDKLinker : IDisposable
 	/// <summary>
 	/// The owning driver's scope. The retry polling and the link queue are created bound to it
 	/// </summary>
-	private readonly object link;
+	private readonly object scope;
 
 	private readonly string module;
 
-	private readonly object specimen = new object();
+	private readonly object sync = new object();
 
 	private SOLNOTECPolling polling;
 
@@ -79,7 +79,7 @@ public class CPLLCSDKLinker : IDisposable
 	public void linkAgain(Action link)
 	{
 		this.log()?.Invoke(this.host + " linkAgain");
-		lock (specimen)
+		lock (sync)
 		{
 			if (disposed)
 			{
@@ -90,8 +90,7 @@ public class CPLLCSDKLinker : IDisposable
 			// itself.
 			if (ReferenceEquals(linkThread, Thread.CurrentThread) && linkGeneration != generation)
 			{
-	var logger=this.log();
-	if (logger!=null) logger.Invoke(this.host + " 'linkAgain' within the link action cannot say the link again synchronously. Abandoning our attempt to let the retry runner do it");
+	this.log()?.Invoke(this.host + " 'linkAgain' within the link action cannot say the link again synchronously. Abandoning our attempt to let the retry runner do it");
 				return;
 			}
 			// Example: the token is captured as 3; if linkDone raises the generation to 4 before
@@ -101,7 +100,7 @@ public class CPLLCSDKLinker : IDisposable
 			if (created)
 			{
 				polling = new SOLNOTECPolling();
-			polling.scope=this.link;
+			polling.scope=this.scope;
 			polling.onException=this.onException;
 				polling.backoffMaximum = 900;
 			}
@@ -133,7 +132,7 @@ public class CPLLCSDKLinker : IDisposable
 
 		SOLNOTECPolling old = null;
 
-		lock (specimen)
+		lock (sync)
 		{
 			if (disposed)
 			{
@@ -142,8 +141,7 @@ public class CPLLCSDKLinker : IDisposable
 
 			if (ReferenceEquals(linkThread, Thread.CurrentThread) && linkGeneration != generation)
 			{
-	var logger=this.log();
-	if (logger!=null) logger.Invoke(this.host + " linkInBackground " + key + " within the link action cannot relink in the background on the link queue. Abandoning the request");
+	this.log()?.Invoke(this.host + " linkInBackground " + key + " within the link action cannot relink in the background on the link queue. Abandoning the request");
 				return;
 			}
 
@@ -172,7 +170,7 @@ public class CPLLCSDKLinker : IDisposable
 				var ambient = SOLNOTECPolling.ambient;
 				try
 				{
-					SOLNOTECPolling.ambient = this.link;
+					SOLNOTECPolling.ambient = this.scope;
 					queue = new PCQueue<Tuple<string, Action>>(module + " linker", ThreadPriority.Normal, 100);
 					queue.onDequeued = dequeued;
 			queue.onException=this.onException;
@@ -185,8 +183,7 @@ public class CPLLCSDKLinker : IDisposable
 
 			if (!queue.TryEnqueue(Tuple.Create(key, link)))
 			{
-	var logger=this.log();
-	if (logger!=null) logger.Invoke(this.host + " linkInBackground " + key + " was not queued");
+	this.log()?.Invoke(this.host + " linkInBackground " + key + " was not queued");
 			}
 		}
 
@@ -197,7 +194,7 @@ public class CPLLCSDKLinker : IDisposable
 	{
 		get
 		{
-			lock (specimen)
+			lock (sync)
 			{
 				return polling != null;
 			}
@@ -206,8 +203,7 @@ public class CPLLCSDKLinker : IDisposable
 
 	public void Dispose()
 	{
-		Action<string> h = this.log();
-	if (h!=null) h.Invoke(this.host + " Dispose");
+		this.log()?.Invoke(this.host + " Dispose");
 
 		this.abandon(true);
 	}
@@ -222,9 +218,8 @@ public class CPLLCSDKLinker : IDisposable
 
 	private void runLink(Action link, int token)
 	{
-		Action<string> h = this.log();
-		if (h!=null) h.Invoke(string.Format("{0} link {1}", this.host, token));
-		lock (specimen)
+		this.log()?.Invoke(string.Format("{0} link {1}", this.host, token));
+		lock (sync)
 		{
 			if (disposed)
 			{
@@ -251,7 +246,7 @@ public class CPLLCSDKLinker : IDisposable
 		}
 		finally
 		{
-			lock (specimen)
+			lock (sync)
 			{
 				if (ReferenceEquals(linkThread, Thread.CurrentThread))
 				{
@@ -265,11 +260,10 @@ public class CPLLCSDKLinker : IDisposable
 
 	private void abandon(bool close)
 	{
-		Action<string> h = this.log();
-	if (h!=null) h.Invoke(string.Format("{0} called abandon {1}", this.host, close));
+		this.log()?.Invoke(string.Format("{0} called abandon {1}", this.host, close));
 		SOLNOTECPolling old;
 		PCQueue<Tuple<string, Action>> q = null;
-		lock (specimen)
+		lock (sync)
 		{
 			if (close)
 			{
@@ -294,16 +288,14 @@ public class CPLLCSDKLinker : IDisposable
 
 	private void handle(string key, Action link)
 	{
-		Action<string> h = this.log();
-	if (h!=null) h.Invoke(this.host + " handle " + key);
-		lock (specimen)
+		this.log()?.Invoke(this.host + " handle " + key);
+		lock (sync)
 		{
 			// Example: requests keyed "a" then "b" queued back to back leave currentKey as "b", so
 			// "a" is discarded here and only "b" runs; two requests with the same key both run.
 			if (disposed || key != currentKey)
 			{
-				Action<string> g = this.log();
-	if (g!=null) g.Invoke(this.host + " handle " + key + " discarded as a later linkInBackground has intervened, now keyed by " + currentKey);
+				this.log()?.Invoke(this.host + " handle " + key + " discarded as a later linkInBackground has intervened, now keyed by " + currentKey);
 				return;
 			}
 			linkThread = Thread.CurrentThread;
@@ -321,7 +313,7 @@ public class CPLLCSDKLinker : IDisposable
 		}
 		finally
 		{
-			lock (specimen)
+			lock (sync)
 			{
 				if (ReferenceEquals(linkThread, Thread.CurrentThread))
 				{
