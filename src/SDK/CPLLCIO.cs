@@ -1338,11 +1338,11 @@ namespace SOLNOTEC.SDK
 		}
 		public static void invalidUsernamePassword(  Dictionary<String,String> errors, CPLLCIO io = null )
 		{
-			add(errors,io,"username","Matters/APP_ID/ErrorLogs/error/log");
+			add(errors,io,CPLLCIO.cErrLogin,"Matters/APP_ID/ErrorLogs/error/log");
 		}
 		public static void invalidToken(  Dictionary<String,String> errors, CPLLCIO io = null )
 		{
-			add(errors,io,"token","Matters/APP_ID/ErrorLogs/exception-1-1/log");
+			add(errors,io,CPLLCIO.cErrToken,"Matters/APP_ID/ErrorLogs/exception-1-1/log");
 		}		
         public static void invalidURL(  Dictionary<String,String> errors, CPLLCIO io = null )
 		{

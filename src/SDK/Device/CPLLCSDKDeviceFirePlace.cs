@@ -100,8 +100,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public const string ceError = "ceError";
         /// <summary>
-        /// Id of the event fired when the error list goes from non-empty to empty; establishEvents
-        /// and updateDisplay use the same literal.
+        /// Id of the event fired when the error list goes from non-empty to empty.
         /// </summary>
         public const string ceCleared = "ceErrorsCleared";
 
@@ -736,8 +735,8 @@ namespace SOLNOTEC.SDK.Device
                     }
                     // The cleared event is added after the per-error ones, so it exists only when
                     // at least one error event does.
-                    _owner.Events["ceErrorsCleared"] = new SOLNOTECEvent(_owner, "ceErrorsCleared", "Device Errors Cleared", true);
-                    _eventNames.Add("ceErrorsCleared");
+                    _owner.Events[ceCleared] = new SOLNOTECEvent(_owner, ceCleared, "Device Errors Cleared", true);
+                    _eventNames.Add(ceCleared);
                 }
             }
             catch (Exception e)
@@ -918,7 +917,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         private static string eventKey(string value)
         {
-            return SOLNOTECEvent.id("ceError", value);
+            return SOLNOTECEvent.id(ceError, value);
         }
 
         /// <summary>
@@ -995,9 +994,9 @@ namespace SOLNOTEC.SDK.Device
 
             // Fires the cleared event only on a change from at least one error to none, not on
             // each poll while the list stays empty.
-            if (lastErrors.Count > 0 && nextErrors.Count == 0 && _owner.Events.ContainsKey("ceErrorsCleared"))
+            if (lastErrors.Count > 0 && nextErrors.Count == 0 && _owner.Events.ContainsKey(ceCleared))
             {
-                _owner.Events["ceErrorsCleared"].Trigger();
+                _owner.Events[ceCleared].Trigger();
             }
 
             lastErrors = nextErrors;
