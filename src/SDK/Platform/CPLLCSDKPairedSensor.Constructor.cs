@@ -34,16 +34,16 @@ namespace SOLNOTEC.SDK.Platform {
                 return;
             }
 
-            _DefaultValues(kind, out var ton, out var toff);
-            _DefaultValues(kind, device, out var tpe, out var opts);
+            _DefaultValues(kind, out var defaultOn, out var defaultOff);
+            _DefaultValues(kind, device, out var defaultType, out var defaultOption);
 
-            Settings.ui = type ?? tpe;
-            Settings.coverType = tpe;
-            Settings.uiTitle = opts;
-            Settings.textOpen = textOn ?? ton;
-            Settings.textClose = textOff ?? toff;
-            Settings.iconOpen = iconOn ?? opts;
-            Settings.iconClose = iconOff ?? opts;
+            Settings.ui = type ?? defaultType;
+            Settings.coverType = defaultType;
+            Settings.uiTitle = defaultOption;
+            Settings.textOpen = textOn ?? defaultOn;
+            Settings.textClose = textOff ?? defaultOff;
+            Settings.iconOpen = iconOn ?? defaultOption;
+            Settings.iconClose = iconOff ?? defaultOption;
             foreach (var line in display ?? new KeyValuePair<string, string>[0]) Settings.details[line.Key] = line.Value;
 
             this.pageSettings();

@@ -68,12 +68,12 @@ namespace SOLNOTEC.SDK.Platform {
         /// Default on/off texts by kind, for example occupancy gives Occupied and Vacant; any other
         /// kind, including none, falls back to a pair of symbol characters.
         /// </summary>
-        private static void _DefaultValues(SOLNOTECSensorKind kind, out string ton, out string toff) {
+        private static void _DefaultValues(SOLNOTECSensorKind kind, out string textOn, out string textOff) {
             switch (kind) {
-                case SOLNOTECSensorKind.contactClosure: ton = "Closed"; toff = "Open"; break;
-                case SOLNOTECSensorKind.occupancy: ton = "Occupied"; toff = "Vacant"; break;
-                case SOLNOTECSensorKind.water: ton = "Wet"; toff = "Dry"; break;
-                default: ton = "\x25CF"; toff = "\x25CB"; break;
+                case SOLNOTECSensorKind.contactClosure: textOn = "Closed"; textOff = "Open"; break;
+                case SOLNOTECSensorKind.occupancy: textOn = "Occupied"; textOff = "Vacant"; break;
+                case SOLNOTECSensorKind.water: textOn = "Wet"; textOff = "Dry"; break;
+                default: textOn = "\x25CF"; textOff = "\x25CB"; break;
             }
         }
 
@@ -81,16 +81,16 @@ namespace SOLNOTEC.SDK.Platform {
         /// Picks the type and option strings for a kind. For none, the option comes from the
         /// device's capabilities; any other unlisted kind gets display and button.
         /// </summary>
-        private static void _DefaultValues(SOLNOTECSensorKind kind, SOLNOTECSensorDevice device, out string tpe, out string opts) {
+        private static void _DefaultValues(SOLNOTECSensorKind kind, SOLNOTECSensorDevice device, out string type, out string option) {
             switch (kind) {
-                case SOLNOTECSensorKind.occupancy: tpe = "occupancy"; opts = "occupancy"; break;
-                case SOLNOTECSensorKind.contactClosure: tpe = "contact"; opts = "sourceState"; break;
-                case SOLNOTECSensorKind.water: tpe = "water"; opts = "wetDry"; break;
+                case SOLNOTECSensorKind.occupancy: type = "occupancy"; option = "occupancy"; break;
+                case SOLNOTECSensorKind.contactClosure: type = "contact"; option = "sourceState"; break;
+                case SOLNOTECSensorKind.water: type = "water"; option = "wetDry"; break;
                 case SOLNOTECSensorKind.none:
-                    tpe = "display";
-                    opts = SDKPairedSensorDisplayAttribute(device);
+                    type = "display";
+                    option = SDKPairedSensorDisplayAttribute(device);
                     break;
-                default: tpe = "display"; opts = "button"; break;
+                default: type = "display"; option = "button"; break;
             }
         }
 
